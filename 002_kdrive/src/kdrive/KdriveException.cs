@@ -1,0 +1,12 @@
+using System;
+
+namespace kdrive
+{
+
+    public class KdriveException : ApplicationException
+    {
+        public KdriveException(string msg) : base(msg)
+        {
+        }
+    }
+}

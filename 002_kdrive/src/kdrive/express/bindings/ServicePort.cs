@@ -1,0 +1,95 @@
+using System;
+
+namespace kdrive.express.bindings
+{
+    public partial class ServicePort : IDisposable
+    {
+        static int maxDevicesInProgMode = 25;
+        static int maxDataLength = 15;
+
+        public ServicePort(AccessPort accessPort)
+        {
+            sp_ = kdriveExpressInterop.kdrive_sp_create(accessPort.GetId());
+        }
+
+        private void dispose()
+        {
+            kdriveExpressInterop.kdrive_sp_release(sp_);
+        }
+        public void Close()
+        {
+            kdriveExpressInterop.kdrive_sp_release(sp_);
+        }
+
+        public void SetConnectionOriented(bool connectionOriented)
+        {
+            int param_connectionOriented = connectionOriented == true ? 1 : 0;
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_set_co(sp_, param_connectionOriented));
+        }
+
+        public bool IsConnectionOriented()
+        {
+            return kdriveExpressInterop.kdrive_sp_is_co(sp_) != 0 ? true : false;
+        }
+
+        public void RestartDeviceType0(int individualAddress)
+        {
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_restart_device_type0(sp_, (ushort)individualAddress));
+        }
+
+        public void SwitchProgMode(int individualAddress, bool enable)
+        {
+            int param_enable = enable == true ? 1 : 0;
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_switch_prog_mode(sp_, (ushort)individualAddress, param_enable));
+        }
+
+        public void SwitchProgModePropertyBased(int individualAddress, bool enable)
+        {
+            int param_enable = enable == true ? 1 : 0;
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_switch_prog_mode_property_based(sp_, (ushort)individualAddress, param_enable));
+        }
+
+        public void SwitchProgModeMemoryMapped(int individualAddress, bool enable)
+        {
+            int param_enable = enable == true ? 1 : 0;
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_switch_prog_mode_memory_mapped(sp_, (ushort)individualAddress, param_enable));
+        }
+
+        
+        public int MemoryBlockRead(int individualAddress, int memoryAddress, int number, out byte[] data)
+        {
+            int param_memoryAddress = memoryAddress;
+            data = MemoryBlockRead(individualAddress, ref param_memoryAddress, number);
+            return param_memoryAddress;
+        }
+
+        public void IndividualAddressProgModeWrite(int newIndividualAddress)
+        {
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_ind_addr_prog_mode_write(sp_, (ushort)newIndividualAddress));
+        }
+
+        unsafe private static bool validate(int x, std.StdString* strError)
+        {
+            return kdriveExpressInterop.ThrowIfNotOk(x, strError) ? true : false;
+        }
+        private static bool validate(int x)
+        {
+            return kdriveExpressInterop.ThrowIfNotOk(x) ? true : false;
+        }
+
+
+        private int sp_;
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+                kdriveExpressInterop.kdrive_sp_release(sp_);
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}
