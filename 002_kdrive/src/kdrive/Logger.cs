@@ -14,5 +14,10 @@ namespace kdrive
             Debug,
             Trace
         }
+
+        public static void Log(Level level, string message)
+        {
+            System.Console.WriteLine("[" + level + "] " + message);
+        }
     }
 }

@@ -116,6 +116,22 @@ namespace kdrive.express.bindings
 
 
 
+        private void connectNotificationCallback()
+        {
+            notificationCallbackDelegate_ = new NotificationCallbackDelegate(onNotificationCallback);
+            gchNotificationCallback_ = GCHandle.Alloc(notificationCallbackDelegate_);
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_set_event_callback(ap_, Marshal.GetFunctionPointerForDelegate(notificationCallbackDelegate_).ToInt64()));
+        }
+
+        unsafe private void connectCallback()
+        {
+            uint key;
+            callbackDelegate_ = new CallbackDelegate(onTelegramCallback);
+            gchCallback_ = GCHandle.Alloc(callbackDelegate_);
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_ap_register_telegram_callback(ap_, Marshal.GetFunctionPointerForDelegate(callbackDelegate_).ToInt64(), out key));
+            key_ = (int)key;
+        }
+
         private void disconnectCallback()
         {
             if (key_ != 0)

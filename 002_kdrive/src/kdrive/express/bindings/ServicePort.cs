@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace kdrive.express.bindings
 {
@@ -55,7 +56,36 @@ namespace kdrive.express.bindings
             kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_switch_prog_mode_memory_mapped(sp_, (ushort)individualAddress, param_enable));
         }
 
-        
+        public void PropertyValueWrite(int individualAddress, int objectIndex, int propertyId, int count, int startIndex, byte[] data)
+        {
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_prop_value_write(sp_, (ushort)individualAddress, (byte)objectIndex, (byte)propertyId, (byte)count, (ushort)startIndex, data, (uint)data.Length));
+        }
+
+        public byte[] PropertyValueRead(int individualAddress, int objectIndex, int propertyId, int count, int startIndex)
+        {
+            byte[] data = new byte[maxDataLength];
+            uint dataLength = (uint)data.Length;
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_prop_value_read(sp_, (ushort)individualAddress, (byte)objectIndex, (byte)propertyId, (byte)count, (ushort)startIndex, data, ref dataLength));
+            Array.Resize(ref data, (int)dataLength);
+            return data;
+        }
+
+        public int[] IndividualAddressProgModeRead(int timeout)
+        {
+            ushort[] addresses = new ushort[maxDevicesInProgMode];
+            uint count = (uint)addresses.Length;
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_ind_addr_prog_mode_read(sp_, (uint)timeout, addresses, ref count));
+            return addresses.Take((int)count).Select(address => (int)address).ToArray();
+        }
+
+        public byte[] MemoryBlockRead(int individualAddress, ref int memoryAddress, int number)
+        {
+            byte[] data = new byte[number];
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_memory_read(sp_, (ushort)individualAddress, (ushort)memoryAddress, data, (uint)number));
+            memoryAddress += number;
+            return data;
+        }
+
         public int MemoryBlockRead(int individualAddress, int memoryAddress, int number, out byte[] data)
         {
             int param_memoryAddress = memoryAddress;
