@@ -78,12 +78,17 @@ static unsigned int hex_bytes(const char *text, unsigned char *data)
     return n;
 }
 
+static FILE *open_bus(void)
+{
+    const char *name = getenv("KDRIVE_BUS");
+    return name ? fopen(name, "r") : NULL;
+}
+
 static void read_bus(void)
 {
     char line[1024], *token;
     unsigned int area, ln, dev, object, property, address;
-    const char *name = getenv("KDRIVE_BUS");
-    FILE *file = name ? fopen(name, "r") : NULL;
+    FILE *file = open_bus();
     if (!file)
         return;
     bus_read = 1;
@@ -201,10 +206,10 @@ int kdrive_ap_release(int ap)
 
 unsigned int kdrive_ap_enum_usb(int ap)
 {
-    const char *name = getenv("KDRIVE_BUS");
-    FILE *file = name ? fopen(name, "r") : NULL;
+    FILE *file;
     if (!port_at(ap))
         return 0;
+    file = open_bus();
     ports[ap].interfaces = file != NULL;
     if (file)
         fclose(file);
