@@ -82,6 +82,21 @@ namespace Tests
         }
 
         [Fact]
+        public void AClosedServicePortLeavesTheNextOnesHandleAloneWhenDisposed()
+        {
+            KNXcomTests.OnBus((accessPort, servicePort) =>
+            {
+                ServicePort closed = new ServicePort(accessPort);
+                closed.Close();
+                using (ServicePort next = new ServicePort(accessPort))
+                {
+                    closed.Dispose();
+                    Assert.Equal(new byte[] { 0x01 }, next.PropertyValueRead(0x1105, 5, 247, 1, 1));
+                }
+            });
+        }
+
+        [Fact]
         public void AMemoryBlockReadMovesTheAddress()
         {
             KNXcomTests.OnBus((accessPort, servicePort) =>

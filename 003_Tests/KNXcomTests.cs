@@ -63,10 +63,12 @@ namespace Tests
         [Fact]
         public void ReadsWhatWasWrittenAndNullWhereNoDeviceIs()
         {
-            cl_KNXcom knxCom = new cl_KNXcom();
+            cl_KNXcom knxCom = new cl_KNXcom(), second = new cl_KNXcom();
             Assert.Equal(new byte[] { 0x01 }, knxCom.Read(0x1105, 5, 247));
-            Assert.True(knxCom.Write(0x1106, 0, 12, new byte[] { 0x12, 0x34 }));
-            Assert.Equal(new byte[] { 0x12, 0x34 }, knxCom.Read(0x1106, 0, 12));
+            new cl_KNXcom();
+            Assert.True(knxCom.GetBoolServerCon());
+            Assert.True(second.Write(0x1106, 0, 12, new byte[] { 0x12, 0x34 }));
+            Assert.Equal(new byte[] { 0x12, 0x34 }, second.Read(0x1106, 0, 12));
             Assert.Null(knxCom.Read(0x1107, 5, 247));
             Assert.Null(knxCom.Read(0x1105, 5, 99));
         }
@@ -89,16 +91,27 @@ namespace Tests
             Assert.Contains("[Error] Error in Property Value Write: no device answers at this individual address", log.ToString());
         }
 
+        // The stand-in hands out the lowest free handle.
+        static int FreeAccessPortId()
+        {
+            using (AccessPort accessPort = new AccessPort())
+                return accessPort.GetId();
+        }
+
         [Fact]
-        public void WithoutAUsbInterfaceWriteFails()
+        public void WithoutAUsbInterfaceNothingIsDoneAndNoPortIsLeft()
         {
             string bus = Environment.GetEnvironmentVariable("KDRIVE_BUS");
             Environment.SetEnvironmentVariable("KDRIVE_BUS", bus + ".missing");
             try
             {
+                int free = FreeAccessPortId();
                 cl_KNXcom knxCom = new cl_KNXcom();
+                knxCom.SwitchProgMode(0x1105);
+                Assert.Equal("0", knxCom.IndividualAddressProgModeRead());
                 Assert.False(knxCom.Write(0x1105, 0, 12, new byte[] { 0x12 }));
                 Assert.False(knxCom.GetBoolServerCon());
+                Assert.Equal(free, FreeAccessPortId());
             }
             finally
             {

@@ -2,7 +2,7 @@
  * Talks to lighting devices over a KNX USB interface through kdrive's AccessPort and ServicePort:
  * it reads and writes device properties, finds the device in programming mode and switches
  * programming mode off. Write, Read and IndividualAddressProgModeRead open the port on first use,
- * and the static flag bOpen tells them whether that worked. IndividualAddressProgModeRead calls
+ * and the flag bOpen tells them whether that worked. IndividualAddressProgModeRead calls
  * Read on each address it finds, to see whether that device answers. SwitchProgMode opens nothing
  * itself, so a port opened by an earlier call must already be in place.
  */
@@ -104,10 +104,10 @@ namespace WindowsFormsApplication1
         private AccessPort accessPort;
         private ServicePort servicePort;
         /// <summary>
-        /// Static, so all instances share it. It becomes true only after the whole open sequence
-        /// succeeds.
+        /// Each instance has its own, as it has its own ports. It becomes true only after the whole
+        /// open sequence succeeds.
         /// </summary>
-        private static bool bOpen;
+        private bool bOpen;
         /// <summary>
         /// Set by IndividualAddressProgModeRead: the warning text when more than one device is in
         /// programming mode, empty when exactly one is, and left unchanged when none are.
@@ -167,6 +167,7 @@ namespace WindowsFormsApplication1
                 servicePort.Close(); 
                 accessPort.Close(); 
             } catch { }
+            if (accessPort != null) { accessPort.Dispose(); accessPort = null; }
 
         }
 
@@ -250,8 +251,8 @@ namespace WindowsFormsApplication1
 
         /// <summary>
         /// Returns the dotted address of the first device in programming mode that answers the
-        /// property read. It returns "0" when no address was read or kdrive failed before any
-        /// address was formatted.
+        /// property read. It returns "0" when the port could not be opened, no address was read or
+        /// kdrive failed before any address was formatted.
         /// </summary>
         public string IndividualAddressProgModeRead()
         {
@@ -259,6 +260,7 @@ namespace WindowsFormsApplication1
             try
             {
                 if (bOpen == false) { Open(); }
+                if (bOpen == false) { Close(); return "0"; }
                 var xx = servicePort.IndividualAddressProgModeRead(500); // read individual addresses of devices in programming mode, with and without address assigned
 
                 kdrive.Logger.Log(kdrive.Logger.Level.Information, "Read " + xx.Count().ToString() + " Individual Address(es):");
@@ -308,7 +310,7 @@ namespace WindowsFormsApplication1
 
         /// <summary>
         /// Always passes false, which switches programming mode off at the given address. Errors
-        /// are only logged.
+        /// are only logged, and nothing is sent while the port is not open.
         /// </summary>
         public void SwitchProgMode(uint physicalAddress)
         {
@@ -319,7 +321,7 @@ namespace WindowsFormsApplication1
                 kdrive.Logger.Log(kdrive.Logger.Level.Information, "Switch Prog Mode");
                 kdrive.Logger.Log(kdrive.Logger.Level.Information, "================");
                 
-                
+                if (bOpen == false) { return; }
                 servicePort.SwitchProgMode((int)physicalAddress, progMode);
             }
             catch (kdrive.KdriveException e)

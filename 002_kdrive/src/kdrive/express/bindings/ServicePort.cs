@@ -20,6 +20,7 @@ namespace kdrive.express.bindings
         public void Close()
         {
             kdriveExpressInterop.kdrive_sp_release(sp_);
+            sp_ = -1;
         }
 
         public void SetConnectionOriented(bool connectionOriented)
@@ -112,7 +113,7 @@ namespace kdrive.express.bindings
 
         protected virtual void Dispose(bool disposing)
         {
-            if (disposing)
+            if (disposing && sp_ != -1)
                 kdriveExpressInterop.kdrive_sp_release(sp_);
         }
 
