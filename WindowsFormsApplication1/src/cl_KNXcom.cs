@@ -192,12 +192,9 @@ namespace WindowsFormsApplication1
                     System.Threading.Thread.Sleep(30);
                     // The kdrive calls take int. These unchecked casts turn values above
                     // int.MaxValue into negative numbers.
-                    int intPhysicaladdress = (int)physicalAddress;
-                    int intobjectid = (int)objectID;
-                    int intpropertyID = (int)propertyID;
                     try
                     {
-                        servicePort.PropertyValueWrite(intPhysicaladdress, intobjectid, intpropertyID, 1, 1, buffer);
+                        servicePort.PropertyValueWrite((int)physicalAddress, (int)objectID, (int)propertyID, 1, 1, buffer);
                     }
                     catch (kdrive.KdriveException e)
                     {
@@ -226,14 +223,10 @@ namespace WindowsFormsApplication1
         {
             try
             {
-                int intPhysicaladdress = (int)physicalAddress;
-                int intObjectID = (int)objectID;
-                int intpropertyID = (int)propertyID;
                 Open();
                 if (bOpen == true)
                 {
-                    byte[] buffer = servicePort.PropertyValueRead(intPhysicaladdress, intObjectID, intpropertyID, 1, 1);
-                    return buffer;
+                    return servicePort.PropertyValueRead((int)physicalAddress, (int)objectID, (int)propertyID, 1, 1);
                 }
                 else
                 {
@@ -261,24 +254,24 @@ namespace WindowsFormsApplication1
             {
                 if (bOpen == false) { Open(); }
                 if (bOpen == false) { Close(); return "0"; }
-                var xx = servicePort.IndividualAddressProgModeRead(500); // read individual addresses of devices in programming mode, with and without address assigned
+                var addresses = servicePort.IndividualAddressProgModeRead(500); // read individual addresses of devices in programming mode, with and without address assigned
 
-                kdrive.Logger.Log(kdrive.Logger.Level.Information, "Read " + xx.Count().ToString() + " Individual Address(es):");
-                foreach (var x in xx)
+                kdrive.Logger.Log(kdrive.Logger.Level.Information, "Read " + addresses.Count().ToString() + " Individual Address(es):");
+                foreach (var address in addresses)
                 {
                     // Splits the 16-bit address into 4, 4 and 8 bits: for example 0x1105 gives
                     // "1.1.5".
-                    retValue = string.Format("{0:0}.{1:0}.{2:0}", x >> 12 & 0xF, x >> 8 & 0xF, x & 0xFF);
+                    retValue = string.Format("{0:0}.{1:0}.{2:0}", address >> 12 & 0xF, address >> 8 & 0xF, address & 0xFF);
                     kdrive.Logger.Log(kdrive.Logger.Level.Information, retValue);
 
                     // A null buffer makes the loop go on to the next address instead of returning
                     // this one.
-                    byte[] buffer = Read((uint)x, 0x005 /* Device Object index (5) */, 0x0F7 /* PropertyID 247: COM_MODE (PID_COM_MODE) */ ); // read standard property to determine device type, when it fails this is not a supported device
+                    byte[] buffer = Read((uint)address, 0x005 /* Device Object index (5) */, 0x0F7 /* PropertyID 247: COM_MODE (PID_COM_MODE) */ ); // read standard property to determine device type, when it fails this is not a supported device
                   
 
                     // The warning depends on how many addresses were read in total, not on which
                     // device answered.
-                    if (xx.Length > 1)
+                    if (addresses.Length > 1)
                     {
                         warningString = "WARNING: More than 1 device in prog mode!";
                     }
