@@ -65,7 +65,7 @@ namespace kdrive.express.bindings
 
         public bool IsOpen()
         {
-            return kdriveExpressInterop.kdrive_ap_is_open(ap_) != 0 ? true : false;
+            return kdriveExpressInterop.kdrive_ap_is_open(ap_) != 0;
         }
 
         public void GroupValueRead(int address)
@@ -75,8 +75,7 @@ namespace kdrive.express.bindings
 
         public void EnableQueue(bool enabled)
         {
-            int param_enabled = enabled == true ? 1 : 0;
-            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_ap_enable_queue(ap_, param_enabled));
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_ap_enable_queue(ap_, enabled == true ? 1 : 0));
         }
 
         public void SetAccessPortIndividualAddress(int address)
@@ -171,11 +170,11 @@ namespace kdrive.express.bindings
 
         unsafe private static bool validate(int x, std.StdString* strError)
         {
-            return kdriveExpressInterop.ThrowIfNotOk(x, strError) ? true : false;
+            return kdriveExpressInterop.ThrowIfNotOk(x, strError);
         }
         private static bool validate(int x)
         {
-            return kdriveExpressInterop.ThrowIfNotOk(x) ? true : false;
+            return kdriveExpressInterop.ThrowIfNotOk(x);
         }
 
 

@@ -25,13 +25,12 @@ namespace kdrive.express.bindings
 
         public void SetConnectionOriented(bool connectionOriented)
         {
-            int param_connectionOriented = connectionOriented == true ? 1 : 0;
-            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_set_co(sp_, param_connectionOriented));
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_set_co(sp_, connectionOriented == true ? 1 : 0));
         }
 
         public bool IsConnectionOriented()
         {
-            return kdriveExpressInterop.kdrive_sp_is_co(sp_) != 0 ? true : false;
+            return kdriveExpressInterop.kdrive_sp_is_co(sp_) != 0;
         }
 
         public void RestartDeviceType0(int individualAddress)
@@ -41,20 +40,17 @@ namespace kdrive.express.bindings
 
         public void SwitchProgMode(int individualAddress, bool enable)
         {
-            int param_enable = enable == true ? 1 : 0;
-            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_switch_prog_mode(sp_, (ushort)individualAddress, param_enable));
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_switch_prog_mode(sp_, (ushort)individualAddress, enable == true ? 1 : 0));
         }
 
         public void SwitchProgModePropertyBased(int individualAddress, bool enable)
         {
-            int param_enable = enable == true ? 1 : 0;
-            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_switch_prog_mode_property_based(sp_, (ushort)individualAddress, param_enable));
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_switch_prog_mode_property_based(sp_, (ushort)individualAddress, enable == true ? 1 : 0));
         }
 
         public void SwitchProgModeMemoryMapped(int individualAddress, bool enable)
         {
-            int param_enable = enable == true ? 1 : 0;
-            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_switch_prog_mode_memory_mapped(sp_, (ushort)individualAddress, param_enable));
+            kdriveExpressInterop.ThrowIfNotOk(kdriveExpressInterop.kdrive_sp_switch_prog_mode_memory_mapped(sp_, (ushort)individualAddress, enable == true ? 1 : 0));
         }
 
         public void PropertyValueWrite(int individualAddress, int objectIndex, int propertyId, int count, int startIndex, byte[] data)
@@ -101,11 +97,11 @@ namespace kdrive.express.bindings
 
         unsafe private static bool validate(int x, std.StdString* strError)
         {
-            return kdriveExpressInterop.ThrowIfNotOk(x, strError) ? true : false;
+            return kdriveExpressInterop.ThrowIfNotOk(x, strError);
         }
         private static bool validate(int x)
         {
-            return kdriveExpressInterop.ThrowIfNotOk(x) ? true : false;
+            return kdriveExpressInterop.ThrowIfNotOk(x);
         }
 
 
