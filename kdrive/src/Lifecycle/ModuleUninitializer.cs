@@ -17,7 +17,6 @@ namespace Lifecycle
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(ModuleUninitializer.@lock, ref tookLock);
                 RuntimeHelpers.PrepareDelegate(handler);
                 this.Push(handler);
@@ -42,10 +41,10 @@ namespace Lifecycle
         [SecuritySafeCritical]
         private ModuleUninitializer()
         {
-            EventHandler EventHandler = new EventHandler(SingletonDomainUnload);
+            EventHandler handler = new EventHandler(SingletonDomainUnload);
 
-            AppDomain.CurrentDomain.DomainUnload += EventHandler;
-            AppDomain.CurrentDomain.ProcessExit += EventHandler;
+            AppDomain.CurrentDomain.DomainUnload += handler;
+            AppDomain.CurrentDomain.ProcessExit += handler;
         }
 
         [PrePrepareMethod]
@@ -57,22 +56,21 @@ namespace Lifecycle
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(ModuleUninitializer.@lock, ref tookLock);
-                IEnumerator EventHandlerIEnumerator1 = GetEnumerator();
+                IEnumerator enumerator = GetEnumerator();
                 try
                 {
-                    while (EventHandlerIEnumerator1.MoveNext())
+                    while (enumerator.MoveNext())
                     {
-                        EventHandler EventHandler = (EventHandler)EventHandlerIEnumerator1.Current;
-                        EventHandler(source, arguments);
+                        EventHandler handler = (EventHandler)enumerator.Current;
+                        handler(source, arguments);
                     }
                 }
                 finally
                 {
-                    IDisposable IDisposableEventHandlerIEnumerator1 = EventHandlerIEnumerator1 as IDisposable;
-                    if (IDisposableEventHandlerIEnumerator1 != null)
-                        IDisposableEventHandlerIEnumerator1.Dispose();
+                    IDisposable disposable = enumerator as IDisposable;
+                    if (disposable != null)
+                        disposable.Dispose();
                 }
             }
             finally
