@@ -5,7 +5,7 @@ using kdrive.express.bindings;
 using WindowsFormsApplication1;
 using Xunit;
 
-// The stand-in's bus and cl_KNXcom's open flag are shared by the whole process.
+// The stand-in's bus is shared by the whole process.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
